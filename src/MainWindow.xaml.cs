@@ -736,6 +736,7 @@ namespace AppFollower
             }
 
             len = Marshal.SizeOf(wp);
+            wp.length = len;                                // GetWindowPlacement needs the size set
 
             // set follower starting position
             this.Height = Convert.ToDouble(SkinSettingsAccess.GetResource("IntAppHeightMin"));
@@ -1570,6 +1571,7 @@ namespace AppFollower
                         // Buttons get the value with the 0x40000000 bit added, the same form that
                         // writers store.
                         buttonOutput.Mode = (newValue | 0x40000000);
+                        outputMode = newValue & ~0x40000000;
                         if (!menuStyleGui) modeControl.SetControlMode();
                     }
                     else if (((RegistryMonitor<Int32>)sender)._registryValueName == "SspStatus")
@@ -2231,10 +2233,31 @@ namespace AppFollower
 
         private void IbnrOn_Click(object sender, RoutedEventArgs e)
         {
+            IbnrMenuPick(GlobalDefinitions.IbnrValues.IbnrAllOn);
         }
 
         private void IbnrOff_Click(object sender, RoutedEventArgs e)
         {
+            IbnrMenuPick(GlobalDefinitions.IbnrValues.IbnrAllOff);
+        }
+
+        /// <summary>
+        /// IBNR menu pick, written like the other menu picks; the field follows as in SetIbnrMode.
+        /// </summary>
+        private void IbnrMenuPick(GlobalDefinitions.IbnrValues newMode)
+        {
+            this.bypassReset = true;
+            if (updateOk && regMonitorIbnr != null)
+            {
+                regMonitorIbnr.Stop();
+                RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "IbnrStatus", (int)newMode | 0x40000000);
+                this.IbnrMode = newMode;
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                {
+                    this.buttonIbnr.Ibnr = (int)newMode;
+                }));
+                regMonitorIbnr.Start();
+            }
         }
 
         /// <summary>
