@@ -60,10 +60,8 @@ namespace Flow.Core
             }
         }
 
-        /// <summary>
-        /// Leaves value as it was when the value is missing.
-        /// </summary>
-        public static bool ReadInt32(RegistryHive hive, string key, string name, ref int value)
+        // Leaves value as it was when the value is missing.
+        private static bool GetValue<T>(RegistryHive hive, string key, string name, ref T value, Func<object, T> convert)
         {
             try
             {
@@ -72,14 +70,22 @@ namespace Flow.Core
                 {
                     return false;
                 }
-                value = Convert.ToInt32(found);
+                value = convert(found);
                 return true;
             }
             catch (Exception ex)
             {
-                FlowLog.Log("Flow.Core.RegistryUtils.ReadInt32", Severity.ERR, name, ex);
+                FlowLog.Log("Flow.Core.RegistryUtils.GetValue", Severity.ERR, name, ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Leaves value as it was when the value is missing.
+        /// </summary>
+        public static bool ReadInt32(RegistryHive hive, string key, string name, ref int value)
+        {
+            return GetValue(hive, key, name, ref value, Convert.ToInt32);
         }
 
         public static bool WriteInt32(RegistryHive hive, string key, string name, int value)
@@ -92,21 +98,7 @@ namespace Flow.Core
         /// </summary>
         public static bool ReadString(RegistryHive hive, string key, string name, ref string value)
         {
-            try
-            {
-                var found = GetValue(hive, key, name);
-                if (found == null)
-                {
-                    return false;
-                }
-                value = found.ToString();
-                return true;
-            }
-            catch (Exception ex)
-            {
-                FlowLog.Log("Flow.Core.RegistryUtils.ReadString", Severity.ERR, name, ex);
-                return false;
-            }
+            return GetValue(hive, key, name, ref value, found => found.ToString());
         }
 
         public static bool WriteString(RegistryHive hive, string key, string name, string value)
