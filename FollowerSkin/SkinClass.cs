@@ -84,11 +84,17 @@ namespace FollowerSkin
             return Convert.ToInt32(SkinSettingsAccess.GetResource(name));
         }
 
-        // The value that the service keeps in the registry without the 0x40000000 bit, -1 when unset.
+        // The value that the service keeps in the registry, as PlainValue gives it.
         internal static int ReadStatus(string name)
         {
             var value = -1;
             RegistryUtils.ReadInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, name, ref value);
+            return PlainValue(value);
+        }
+
+        // A value without the 0x40000000 bit that the writers add; any negative value is -1, unset.
+        internal static int PlainValue(int value)
+        {
             return value < 0 ? -1 : value & ~0x40000000;
         }
 

@@ -37,7 +37,7 @@ namespace FollowerSkin.Templates
 
         private void Show(int newValue)
         {
-            value = newValue < 0 ? -1 : newValue & ~0x40000000;
+            value = SkinClass.PlainValue(newValue);
             var text = Captions[buttonType];
             if (value >= 0)
             {
