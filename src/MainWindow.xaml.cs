@@ -325,12 +325,13 @@ namespace AppFollower
 
         /// <summary>
         /// click is true for user clicks; it sets bypassReset so ContextMenu_Closed does not put
-        /// back the earlier value. Outside the menu-style GUI, nothing is written while updateOk is
-        /// false (OnRegistryKeyChanged is applying a change) or before the IBNR monitor exists.
+        /// back the earlier value. With the menu-style GUI and SettingIbnrOneClick set to NO, only
+        /// the field changes. Otherwise nothing is written while updateOk is false
+        /// (OnRegistryKeyChanged is applying a change) or before the IBNR monitor exists.
         /// </summary>
         public void SetIbnrMode(GlobalDefinitions.IbnrValues newMode, bool click)
         {
-            if (menuStyleGui)
+            if (menuStyleGui && SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "NO")
             {
                 this.IbnrMode = newMode;
             }
@@ -342,10 +343,9 @@ namespace AppFollower
                     regMonitorIbnr.Stop();
 
                     // set IbnrStatus in the registry
-                    var hexnum = -1;
-                    // Only IbnrAllOff and IbnrAllOn map to a stored value. For any other mode
-                    // hexnum stays -1, and -1 | 0x40000000 is still -1, so -1 is both written and
-                    // shown on the button.
+                    var hexnum = (int)newMode;
+                    // IbnrAllOff and IbnrAllOn are stored as 0x10 and 0x101; any other mode, such as
+                    // the one-click OffThisCall, is stored as its own value.
                     switch (newMode)
                     {
                         case GlobalDefinitions.IbnrValues.IbnrAllOff:
@@ -363,6 +363,7 @@ namespace AppFollower
                         hexnum | 0x40000000);
 
                     // update the follower for the new button mode
+                    this.IbnrMode = newMode;
                     buttonIbnr.Ibnr = hexnum;
 
                     // Records whether the change came from a click; ContextMenu_Closed checks
@@ -1144,7 +1145,7 @@ namespace AppFollower
         /// <summary>
         /// The call counts as active while an End Call button is found under the app window under
         /// its English name or either of two localized names. A minimized window also counts as
-        /// active. Otherwise the first miss is skipped and later misses call
+        /// active. Otherwise the first miss is skipped and a second miss in a row calls
         /// CloseFollowerApp(true).
         /// </summary>
         private void HasSkypeExited(object source, ElapsedEventArgs e)
@@ -1169,6 +1170,7 @@ namespace AppFollower
 
                 if (endCallButton != null || zhEndCallButton != null || zhTwEndCallButton != null)
                 {
+                    skypeRetry = 0;
                     Monitor.Exit(callbackLock);
                     return;
                 }
@@ -1182,12 +1184,13 @@ namespace AppFollower
             // this check does not refresh it.
             if (wp.showCmd == 2)
             {
+                skypeRetry = 0;
                 Monitor.Exit(callbackLock);
                 return;
             }
 
-            // First miss example: skypeRetry goes from 0 to 1 and returns. The next miss makes it
-            // 2 and closes.
+            // First miss example: skypeRetry goes from 0 to 1 and returns. The next consecutive
+            // miss makes it 2 and closes; a found End Call button or a minimized window resets it.
             ++skypeRetry;
             if (skypeRetry == 1)
             {
@@ -1939,9 +1942,11 @@ namespace AppFollower
             else
             {
                 // One-click mode flips on bit 0 of the current value, e.g. 0x101 has bit 0 set and
-                // switches to OffThisCall, while 0x10 switches to OnThisCall | IbnrAllOn. The menu
-                // GUI's SetIbnrMode only updates the field.
-                if (SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES")
+                // switches to OffThisCall, while 0x10 switches to OnThisCall | IbnrAllOn, and
+                // SetIbnrMode writes it. On the Callario, Evritra and Torritix skins
+                // ContextMenu_Opened makes that flip instead.
+                if (SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES" &&
+                    !(SkinSettingsAccess.IsCallario || SkinSettingsAccess.IsEvritra || SkinSettingsAccess.IsTorritix))
                 {
                     if (((int)this.IbnrMode & 0x1) == 0x1)
                     {
@@ -2275,6 +2280,7 @@ namespace AppFollower
                 // priority.
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus", (int)GlobalDefinitions.OutputModeValues.OutputMovie | 0x40000000);
+                this.OutputMode = GlobalDefinitions.OutputModeValues.OutputMovie;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonOutput.Mode = 3;
@@ -2290,6 +2296,7 @@ namespace AppFollower
             {
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus", (int)GlobalDefinitions.OutputModeValues.OutputMusic | 0x40000000);
+                this.OutputMode = GlobalDefinitions.OutputModeValues.OutputMusic;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonOutput.Mode = 1;
@@ -2305,6 +2312,7 @@ namespace AppFollower
             {
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus", (int)GlobalDefinitions.OutputModeValues.OutputVoice | 0x40000000);
+                this.OutputMode = GlobalDefinitions.OutputModeValues.OutputVoice;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonOutput.Mode = 2;
@@ -2323,6 +2331,7 @@ namespace AppFollower
             {
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus", 0x5 | 0x40000000);
+                this.OutputMode = (GlobalDefinitions.OutputModeValues)0x5;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonOutput.Mode = 5;
@@ -2333,8 +2342,8 @@ namespace AppFollower
 
         /// <summary>
         /// Each SSP pick follows the same pattern: stop the SSP monitor, write the value with the
-        /// 0x40000000 bit, queue a fixed button value, restart the monitor. ASR writes 0x5 and
-        /// shows 0x1.
+        /// 0x40000000 bit, record it in SspMode, queue a fixed button value, restart the monitor.
+        /// ASR writes 0x5 and shows 0x1.
         /// </summary>
         private void ASR_Click(object sender, RoutedEventArgs e)
         {
@@ -2343,6 +2352,7 @@ namespace AppFollower
             {
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus", 0x5 | 0x40000000);
+                this.SspMode = (GlobalDefinitions.SspValues)0x5;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonSsp.Ssp = 0x1;
@@ -2358,6 +2368,7 @@ namespace AppFollower
             {
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus", (int)GlobalDefinitions.SspValues.Asr | 0x40000000);
+                this.SspMode = GlobalDefinitions.SspValues.Asr;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonSsp.Ssp = 0x1;
@@ -2373,6 +2384,7 @@ namespace AppFollower
             {
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus", (int)GlobalDefinitions.SspValues.MultiAngle | 0x40000000);
+                this.SspMode = GlobalDefinitions.SspValues.MultiAngle;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonSsp.Ssp = 0x2;
@@ -2392,6 +2404,7 @@ namespace AppFollower
             {
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus", (int)GlobalDefinitions.SspValues.Conference | 0x40000000);
+                this.SspMode = GlobalDefinitions.SspValues.Conference;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonSsp.Ssp = 0x2;
@@ -2407,6 +2420,7 @@ namespace AppFollower
             {
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus", (int)GlobalDefinitions.SspValues.Aec | 0x40000000);
+                this.SspMode = GlobalDefinitions.SspValues.Aec;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonSsp.Ssp = 0x1;
@@ -2422,6 +2436,7 @@ namespace AppFollower
             {
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(Microsoft.Win32.RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus", (int)GlobalDefinitions.SspValues.SspBypass | 0x40000000);
+                this.SspMode = GlobalDefinitions.SspValues.SspBypass;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     this.buttonSsp.Ssp = 0x1;
@@ -2431,15 +2446,17 @@ namespace AppFollower
         }
 
         /// <summary>
-        /// Used only for the Callario, Evritra and Torritix skins. With IBNR one-click it switches
-        /// IBNR on bit 0 as NR_LeftClick does. Otherwise it clears bypassReset and records which
-        /// value the opened menu controls, so ContextMenu_Closed can undo an open with no pick.
+        /// Used only for the Callario, Evritra and Torritix skins. For the IBNR menu with IBNR
+        /// one-click it switches IBNR on bit 0 as NR_LeftClick does on other skins. Otherwise it
+        /// clears bypassReset and records which value the opened menu controls, so
+        /// ContextMenu_Closed can undo an open with no pick.
         /// </summary>
         private void ContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             if (SkinSettingsAccess.IsCallario || SkinSettingsAccess.IsEvritra || SkinSettingsAccess.IsTorritix)
             {
-                if (SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES")
+                if (SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES" &&
+                    ((FollowerSkin.Templates.OverlayButton)(sender as ContextMenu).PlacementTarget).ButtonType == (int)OverlayButton.ShowButtonType.IbnrButton)
                 {
                     e.Handled = true;
                     if (((int)this.IbnrMode & 0x1) == 0x1)
