@@ -127,8 +127,8 @@ namespace AppFollower
 
         // declare Follower close wait times for the supported voice call apps
         private const int appClosedSpan = 250;
-        private const int skypeClosedSpan = 300;
-        private const int sFpClosedSpan = 400;
+        private const int lyncClosedSpan = 300;
+        private const int skypeClosedSpan = 400;
         private const int zoomClosedSpan = 250;
 
         // have to make these variables available to the threads, specifically to the OnTimEven call backs
@@ -869,7 +869,7 @@ namespace AppFollower
                 // The timer is created here but not started.
                 if (Settings.Follower == AppSettings.FollowerApp.lyncApp)
                 {
-                    appClosedTimer = new System.Timers.Timer(300);
+                    appClosedTimer = new System.Timers.Timer(lyncClosedSpan);
                     appClosedTimer.Elapsed += new ElapsedEventHandler(HasLyncExited);
                     FlowLog.Log("Flow.FormMain.FollowWindow", Severity.DIAG, "Lync timer started");
                 }
@@ -878,19 +878,19 @@ namespace AppFollower
                     if (GlobalDefinitions.GetDescription(Settings.Follower).StartsWith("skype")
                         && (LocalizableStrings.IsEnglish || LocalizableStrings.IsChinese))
                     {
-                        appClosedTimer = new System.Timers.Timer(400);
+                        appClosedTimer = new System.Timers.Timer(skypeClosedSpan);
                         appClosedTimer.Elapsed += new ElapsedEventHandler(HasSkypeExited);
                         FlowLog.Log("Flow.FormMain.FollowWindow", Severity.DIAG, "Skype timer started");
                     }
                     else if (GlobalDefinitions.GetDescription(Settings.Follower).Equals("zoom"))
                     {
-                        appClosedTimer = new System.Timers.Timer(250);
+                        appClosedTimer = new System.Timers.Timer(zoomClosedSpan);
                         appClosedTimer.Elapsed += new ElapsedEventHandler(HasZoomExited);
                         FlowLog.Log("Flow.FormMain.FollowWindow", Severity.DIAG, "Zoom timer started");
                     }
                     else
                     {
-                        appClosedTimer = new System.Timers.Timer(250);
+                        appClosedTimer = new System.Timers.Timer(appClosedSpan);
                         appClosedTimer.Elapsed += new ElapsedEventHandler(HasProcessExited);
                     }
                 }
