@@ -308,7 +308,7 @@ namespace AppFollower
                 // The SSP monitor was stopped before the write so OnRegistryKeyChanged does not
                 // receive this follower's own change. It is restarted at Background priority,
                 // after the dispatcher finishes the current work.
-                this.buttonSsp.Ssp = ((int)newMode);
+                this.buttonSsp.Ssp = (int)newMode;
 
                 // re-register the registry change monitor
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background,
@@ -748,7 +748,7 @@ namespace AppFollower
 
             // make the follower a tool window so that it is removed from the alt+tab list.
             // alt+tab is useless to switch to this app because the voip call should have focus whenever possible.
-            int exStyle = (int)NativeMethods.GetWindowLong(windowHandle, -20);      // GWL_EXSTYLE
+            int exStyle = NativeMethods.GetWindowLong(windowHandle, -20);           // GWL_EXSTYLE
             exStyle |= 0x80;                                                        // WS_EX_TOOLWINDOW
             NativeMethods.SetWindowLong(windowHandle, -20, (IntPtr)exStyle);
 
@@ -1312,7 +1312,7 @@ namespace AppFollower
             {
                 Monitor.Enter(callbackLock);
                 // Zoom leaves the process in memory the handle remains valid - check for the existing of the key Zoom window after the user closes the window.
-                var ptr = NativeMethods.FindWindowEx((IntPtr)0, (IntPtr)0, "ZPContentViewWndClass", null);
+                var ptr = NativeMethods.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "ZPContentViewWndClass", null);
 
                 if (ptr.Equals(IntPtr.Zero))
                 {
@@ -1632,7 +1632,7 @@ namespace AppFollower
                                 // Feedback close while following: the skin removes the feedback
                                 // button state and the expand button returns. Calling Invoke from
                                 // the UI thread at Send priority runs this at once.
-                                AppSkin.VoIPNoiseEvent(false, (object)buttonFeedback);
+                                AppSkin.VoIPNoiseEvent(false, buttonFeedback);
                                 this.buttonExpand.Visibility = System.Windows.Visibility.Visible;
                             }));
                         }
@@ -1688,7 +1688,7 @@ namespace AppFollower
                                         {
                                             this.buttonFeedback.Visibility = System.Windows.Visibility.Visible;
                                         }
-                                        AppSkin.VoIPNoiseEvent(true, (object)buttonFeedback);
+                                        AppSkin.VoIPNoiseEvent(true, buttonFeedback);
                                         sspControl.UpdateForHowling();
                                     }));
                                     // get a repositioning event call
