@@ -54,7 +54,7 @@ namespace AppFollower
         // flags
         private const UInt32 WINEVENT_OUTOFCONTEXT = 0;                     // Events are ASYNC, this saves problems when debugging
 
-        // setting our callback delagate to the callback function we setup
+        // setting our callback delegate to the callback function we setup
         NativeMethods.WinEventDelegate procDelegate;
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace AppFollower
         private const int skypeClosedSpan = 400;
         private const int zoomClosedSpan = 250;
 
-        // have to make these variables available to the threads, specifically to the OnTimEven call backs
+        // have to make these variables available to the threads, specifically to the OnTimedEvent call backs
         private System.Timers.Timer appClosedTimer;
 
         /// <summary>
@@ -142,9 +142,9 @@ namespace AppFollower
         private bool menuStyleGui;
 
         /// <summary>
-        /// Counts misses of the end-call button in HasSkypeExited. It is static and never reset
-        /// there, so only the very first miss in the process lifetime is skipped; each later miss
-        /// leads to a close.
+        /// Counts misses of the end-call button in HasSkypeExited. A found button or a minimized
+        /// window resets it, so the first miss is skipped and a second miss in a row leads to a
+        /// close.
         /// </summary>
         private static int skypeRetry = 0;                      // needed to accurately determine when to end a Skype or compatible call
         /// <summary>
@@ -194,7 +194,7 @@ namespace AppFollower
         /// </summary>
         private NativeMethods.QUERY_USER_NOTIFICATION_STATE pquns;
 
-        #region Win7 Active Window to the edge positioning bugfica
+        #region Win7 Active Window to the edge positioning bugfix
         /// <summary>
         /// Cached DPI correction factor and OS check, both computed on first use.
         /// </summary>
@@ -462,7 +462,7 @@ namespace AppFollower
 
                 // get the language name
                 var strLanguage = System.Globalization.CultureInfo.CurrentUICulture.Name;
-                // get the cammand line arguments
+                // get the command line arguments
                 string[] args = Environment.GetCommandLineArgs();
 
                 FlowLog.Log("AppFollower.MainWindow", Severity.DIAG, String.Concat("Arguments: ", String.Join(" ", args)));
@@ -733,7 +733,7 @@ namespace AppFollower
             if (!menuStyleGui)
             {
                 // Only the panel GUI has a message control that needs a close callback.
-                msgControl.CloseMsgWindow = new AudioMsgControl.CloseMsgWindowDelegate(CloseMessageWindow); // messageto display close event
+                msgControl.CloseMsgWindow = new AudioMsgControl.CloseMsgWindowDelegate(CloseMessageWindow); // message display close event
             }
 
             len = Marshal.SizeOf(wp);
@@ -826,7 +826,7 @@ namespace AppFollower
             try
             {
                 this.Topmost = true;
-                // get voip window - if maximized, positionf to top left
+                // get voip window - if maximized, position to top left
                 NativeMethods.GetWindowRect(Settings.AppHandle, ref localrect);
 
                 // On Windows 7 the read rectangle is scaled down by the DPI factor, e.g. at 125% a
@@ -1337,7 +1337,7 @@ namespace AppFollower
         /// </summary>
         private bool lockAcquired;
 
-        // close routine adapted for DAD requirments
+        // close routine adapted for DAD requirements
         private void CloseFollowerApp(bool updateAppName)
         {
             try
@@ -1626,7 +1626,7 @@ namespace AppFollower
                         else if (newValue == (int)GlobalDefinitions.UtilValues.VoipNoiseClosed &&
                                  this.feedbackFollow)
                         {
-                            // handle clean up on feeback close
+                            // handle clean up on feedback close
                             Application.Current.Dispatcher.Invoke(DispatcherPriority.Send, new Action(() =>
                             {
                                 // Feedback close while following: the skin removes the feedback
@@ -1731,7 +1731,7 @@ namespace AppFollower
             }));
         }
 
-        // util cose check from DAD
+        // util close check from DAD
         private bool CheckForClose(int val, bool doVoipClose)
         {
             // Acts only on CloseFollower and only when FollowerAppToClose equals this app's
